@@ -27,6 +27,6 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Common
         /// <summary>
         /// Stop event.
         /// </summary>
-        event EventHandler<StopEventArgs> SacmStopEvent;
+        event EventHandler<SubAgentControlDeets> SacmStopRequestedEvent;
     }
 }

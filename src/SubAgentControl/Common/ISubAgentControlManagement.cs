@@ -48,5 +48,12 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Common
         /// <param name="targetSubAgentId">The sub agent id</param>
         /// <returns>Whether restart sub agent</returns>
         Task<bool> RestartSubAgentAsync(Guid requestingSubAgentId, Guid targetSubAgentId);
+
+        /// <summary>
+        /// Whether the sub agent with the given sub agent id is registered.
+        /// </summary>
+        /// <param name="subAgentId">The sub agent id</param>
+        /// <returns>Whether sub agent is registered</returns>
+        Task<bool> IsSubAgentRegisteredAsync(Guid subAgentId);
     }
 }
