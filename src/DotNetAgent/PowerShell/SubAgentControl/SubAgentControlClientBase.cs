@@ -19,7 +19,7 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Common
         private readonly ILog _Logger;
         private readonly IPluginManager _PluginManager;
         private readonly ISystemEventsPropagator _SystemEventsPropagator;
-        private readonly Guid _SaCM_PluginId = new Guid("81A4954E-309F-469C-8999-F8204F503245");
+        private readonly Guid _SaCM_PluginId = new Guid(CommonData.SaCMPluginId);
         private readonly object _InitializationLock = new object();
 
         private ISubAgentClientManagement _subAgentClientManagement; // Interface to manage and interact with SubAgents 
