@@ -20,7 +20,7 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Example
 
         public override void OnSubAgentManagerSacmStopEvent(object sender, SubAgentControlDeets e)
         {
-            Console.WriteLine($"job 7: the SaCM asks SubAgent {e.SubAgentId} to stop");
+            Console.WriteLine($"the SaCM asks SubAgent {e.SubAgentId} to stop");
         }
     }
 
@@ -29,11 +29,11 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Example
     /// </summary>
     internal class ConsoleSystemEventsPropagator : ISystemEventsPropagator
     {
-        public void OnPowerEvent(string status) => Console.WriteLine($"job 6: power event {status}");
+        public void OnPowerEvent(string status) => Console.WriteLine($"power event {status}");
 
-        public void OnSessionChange(string description) => Console.WriteLine($"job 6: session change {description}");
+        public void OnSessionChange(string description) => Console.WriteLine($"session change {description}");
 
-        public void OnShutdown() => Console.WriteLine("job 6: shutdown");
+        public void OnShutdown() => Console.WriteLine("shutdown");
     }
 
     /// <summary>
@@ -53,30 +53,30 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Example
             pluginManager.Register(new Guid(CommonData.SaCMPluginId), sacm);
 
             var subAgent = new ExampleSubAgent(pluginManager, new ConsoleSystemEventsPropagator(), ownId);
-            subAgent.SubAgentStarted += (sender, id) => Console.WriteLine($"job 5: SubAgent {id} started");
-            subAgent.SubAgentStopped += (sender, id) => Console.WriteLine($"job 5: SubAgent {id} stopped");
+            subAgent.SubAgentStarted += (sender, id) => Console.WriteLine($"SubAgent {id} started");
+            subAgent.SubAgentStopped += (sender, id) => Console.WriteLine($"SubAgent {id} stopped");
             subAgent.InitializeSubAgentManager();
             if (!SpinWait.SpinUntil(() => subAgent.PluginCondition is PluginRunningCondition, Timeout))
             {
-                Console.WriteLine("job 1: the SaCM was not reached");
+                Console.WriteLine("the SaCM was not reached");
                 return 1;
             }
 
-            Console.WriteLine($"job 1: connected, condition {(await subAgent.CurrentConditionAsync()).GetType().Name}");
+            Console.WriteLine($"connected, condition {(await subAgent.CurrentConditionAsync()).GetType().Name}");
 
             sacm.Condition = new PluginErrorCondition();
             SpinWait.SpinUntil(() => subAgent.PluginCondition is PluginErrorCondition, Timeout);
-            Console.WriteLine($"job 2: SaCM in error, client {subAgent.PluginCondition.GetType().Name}");
+            Console.WriteLine($"SaCM in error, client {subAgent.PluginCondition.GetType().Name}");
             sacm.Condition = new PluginRunningCondition();
             SpinWait.SpinUntil(() => subAgent.PluginCondition is PluginRunningCondition, Timeout);
-            Console.WriteLine($"job 2: SaCM running, client {subAgent.PluginCondition.GetType().Name}");
+            Console.WriteLine($"SaCM running, client {subAgent.PluginCondition.GetType().Name}");
 
             foreach (var id in new[] { registeredId, unknownId })
             {
-                Console.WriteLine($"job 3: {id} registered {await subAgent.IsSubAgentRegisteredAsync(id)}, running {await subAgent.IsSubAgentRunningAsync(id)}");
-                Console.WriteLine($"job 4: start {id}: {await subAgent.StartSubAgentAsync(id)}");
-                Console.WriteLine($"job 4: restart {id}: {await subAgent.RestartSubAgentAsync(id)}");
-                Console.WriteLine($"job 4: stop {id}: {await subAgent.StopSubAgentAsync(id)}");
+                Console.WriteLine($"{id} registered {await subAgent.IsSubAgentRegisteredAsync(id)}, running {await subAgent.IsSubAgentRunningAsync(id)}");
+                Console.WriteLine($"start {id}: {await subAgent.StartSubAgentAsync(id)}");
+                Console.WriteLine($"restart {id}: {await subAgent.RestartSubAgentAsync(id)}");
+                Console.WriteLine($"stop {id}: {await subAgent.StopSubAgentAsync(id)}");
             }
 
             sacm.RaisePowerBroadcast("ResumeSuspend");
@@ -86,7 +86,7 @@ namespace Torritix.UnifiedAgent.SubAgentControl.Example
 
             subAgent.Dispose();
             sacm.RaiseShutdown();
-            Console.WriteLine($"job 8: disposed {subAgent.IsDisposed}, no event told after it");
+            Console.WriteLine($"disposed {subAgent.IsDisposed}, no event told after it");
             return 0;
         }
     }
